@@ -12,13 +12,11 @@ using TorveNor.Design.Flow.Mapping.InputImpl;
 using TorveNor.Design.Flow.StepImplementations;
 using TorveNor.ProjectConversion;
 using TorveNor.ServiceLayer.Services.ConfigurationStorage;
-using TorveNor.ServiceLayer.Services.FlowPersistenceService;
 using TorveNor.ServiceLayer.Services.Folder;
 using TorveNor.ServiceLayer.Services.Tagging;
 using TorveNor.ServiceLayer.Utilities;
 using TorveNor.Utilities;
 using TorveNor.Utilities.Context;
-using TorveNor.Utilities.ObjectGraph;
 
 namespace TorveNor
 {

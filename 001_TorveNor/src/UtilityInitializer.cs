@@ -1,10 +1,6 @@
 using TorveNor.ServiceLayer;
-using TorveNor.ServiceLayer.Services.Resource;
-using TorveNor.Design.Form;
 using TorveNor.Design.ConfigurationStorage.Attributes;
-using TorveNor.Design.Outline;
 using TorveNor.Design.Flow;
-using TorveNor.Design.ConfigurationStorage.Drivers;
 
 namespace TorveNor
 {

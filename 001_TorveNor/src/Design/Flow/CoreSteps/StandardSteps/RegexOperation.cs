@@ -1,11 +1,8 @@
 using TorveNor;
 using TorveNor.Design.ConfigurationStorage.Attributes;
 using TorveNor.Design.Flow;
-using TorveNor.Design.Flow.CoreSteps.DataManipulation;
-using TorveNor.Design.Flow.CoreSteps.StandardSteps.Interfaces;
 using TorveNor.Design.Flow.Mapping;
 using TorveNor.Utilities.validation.Rules;
-using TorveNor.Utilities.validation;
 using System.Text.RegularExpressions;
 
 using System.Runtime.Serialization;
