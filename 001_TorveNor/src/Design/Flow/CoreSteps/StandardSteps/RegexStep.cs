@@ -184,8 +184,12 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
 
                     var captureGroups = !options.HasFlag(RegexOptions.ExplicitCapture);
                     var groups = r.GetGroupNames();
-                    // With no matches, no group lists get created, so the group outputs are left
-                    // unset while the match array is empty.
+                    // Each group gets its list up front, so with no matches the group outputs are
+                    // empty lists, as OutcomeScenarios declares them.
+                    for (int i = 1; captureGroups && i < groups.Length; i++)
+                    {
+                        groupDictionary.Add(groups[i], new List<RegexGroup>());
+                    }
                     foreach (Match matches in r.Matches(input))
                     {
                         matchList.Add(new RegexMatch(matches));
