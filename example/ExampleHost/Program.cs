@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TorveNor.Design.ConfigurationStorage;
@@ -23,6 +24,7 @@ namespace ExampleHost
         private static readonly JsonSerializerOptions Options = new JsonSerializerOptions
         {
             IncludeFields = true,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             Converters = { new JsonStringEnumConverter(), new TypeNameConverter<DecisionsType>(), new TypeNameConverter<DecisionsNativeType>() }
         };
 
