@@ -138,6 +138,10 @@ namespace TorveNor
                     orm.Store(reg);
                 }
 
+                result.NewProjectId = finalFolder;
+                result.ConvertedFlows = confData.ConvertedFlows.Select(x => x.Name).ToArray();
+                result.ConvertedForms = project.Forms.Select(x => x.FormName).ToArray();
+                result.ConvertedRules = confData.ConvertedRules.Select(x => x.Name).ToArray();
                 LOG.LogWarn(null, "Conversion complete");
                 return result;
             }
