@@ -215,7 +215,6 @@ namespace TorveNor.Design.Flow
 
     public enum BreakLevel
     {
-        Warning,
         Fatal
     }
 

@@ -40,9 +40,8 @@ namespace TorveNor.ServiceLayer.Services.Folder
     public enum FolderPermission
     {
         None = 0,
-        CanView = 1,
-        CanAdd = 2,
-        All = CanView | CanAdd
+        CanAdd = 1,
+        All = CanAdd
     }
 
     /// <summary>An entity found in a folder: its id, name and type.</summary>
