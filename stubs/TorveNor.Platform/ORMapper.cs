@@ -28,7 +28,7 @@ namespace TorveNor.Data.ORMapper
 
         public string GetTableName(Type type)
         {
-            return TableName ?? type.Name;
+            return TableName;
         }
     }
 
