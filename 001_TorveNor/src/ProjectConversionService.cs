@@ -59,6 +59,8 @@ namespace TorveNor
                         reg.SetData(ObjectGraphSerializer.Serialize(newFlow));
                         orm.Store(reg);
                     }
+                    // A flow without an ID gets one now, so that its tags find it when it is saved.
+                    newFlow.Id = oldFlow.FlowId = newFlow.Id ?? SequentialGuid.NewGuid().ToString();
                     confData.ConvertedFlows.Add(newFlow);
                 }
                 LOG.LogWarn(null, "Creating folder for converted flows.");
@@ -79,7 +81,7 @@ namespace TorveNor
                             String actualTag = eachTag;
                             if (!String.IsNullOrEmpty(actualTag))
                             {
-                                TorveNor.ServiceLayer.Services.Tagging.TaggingService.Instance.AddTag(UserContextHolder.GetCurrent(), reg.ComponentRegistrationId, typeof(ElementRegistration).FullName, reg.GetEntityShortName(), actualTag);
+                                TorveNor.ServiceLayer.Services.Tagging.TaggingService.Instance.AddTag(user, reg.ComponentRegistrationId, typeof(ElementRegistration).FullName, reg.GetEntityShortName(), actualTag);
                             }
                         }
                     }
@@ -124,7 +126,7 @@ namespace TorveNor
                             String actualTag = eachTag;
                             if (!String.IsNullOrEmpty(actualTag))
                             {
-                                TorveNor.ServiceLayer.Services.Tagging.TaggingService.Instance.AddTag(UserContextHolder.GetCurrent(), flowId, typeof(ElementRegistration).FullName, "Flow", actualTag);
+                                TorveNor.ServiceLayer.Services.Tagging.TaggingService.Instance.AddTag(user, flowId, typeof(ElementRegistration).FullName, "Flow", actualTag);
                             }
                         }
                     }
@@ -328,11 +330,15 @@ namespace TorveNor
                     newInputDef.Name = eachInputDef.Name;
                     retVal.Add(newInputDef);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     if (eachInputDef == null)
                     {                        
                         LOG.LogError(this, "Tried to parse null input value");
+                    }
+                    else
+                    {
+                        LOG.LogError(this, string.Format("Flow input {0} of type {1} was not converted: {2}", eachInputDef.Name, eachInputDef.FullTypeName, ex.Message));
                     }
                 }
             }

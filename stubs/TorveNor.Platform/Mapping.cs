@@ -25,7 +25,7 @@ namespace TorveNor.Design.Flow.Mapping
 
         public DecisionsNativeType(Type type)
         {
-            _typeName = type?.AssemblyQualifiedName;
+            _typeName = (type ?? throw new ArgumentNullException("type")).AssemblyQualifiedName;
         }
 
         public override Type GetNativeType()

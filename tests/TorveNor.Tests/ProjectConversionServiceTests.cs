@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using TorveNor.Design.ConfigurationStorage;
 using TorveNor.Design.Flow;
@@ -75,7 +77,7 @@ namespace TorveNor.Tests
         {
             var main = Flow("conv-main", new[] { Step("s1", typeof(RegexStep).FullName), Step("s2", "Legacy.Approval", "Approved", "Rejected") },
                 Connect("s1", "DONE", "s2"), Connect("s2", "rejected", "s1"));
-            main.InputData = new[] { new DataDefinition { Name = "Text", FullTypeName = "System.String", CanBeNull = true } };
+            main.InputData = new[] { new DataDefinition { Name = "Text", FullTypeName = "System.String", CanBeNull = true }, new DataDefinition { Name = "Order", FullTypeName = "Legacy.Order" } };
             main.Steps[0].InputData = new[] { new StepInput { Name = "Input", MappingType = InputMappingType.SelectValue, SelectValuePathName = "Text" } };
             main.Steps[1].InputData = new[] { new StepInput { Name = "Approver", MappingType = InputMappingType.Constant, ConstantValue = "boss" } };
             var project = new ConvertedProject
@@ -85,7 +87,18 @@ namespace TorveNor.Tests
                 Forms = new[] { new ConvertedForm { FormId = "old", FormName = "Entry", FormData = new byte[] { 1, 2 }, Tags = new[] { "ui" } } }
             };
 
-            ConversionResult result = new ProjectConversionService().UploadConvertedProject(_user, project);
+            var log = new StringWriter();
+            TextWriter standardError = Console.Error;
+            Console.SetError(log);
+            ConversionResult result;
+            try
+            {
+                result = new ProjectConversionService().UploadConvertedProject(_user, project);
+            }
+            finally
+            {
+                Console.SetError(standardError);
+            }
 
             Assert.Equal("Conversion test", FolderService.Instance.GetByID(_user, result.NewProjectId).FolderName);
             Assert.Equal(new[] { "Flow conv-main", "Flow " }, result.ConvertedFlows);
@@ -103,6 +116,7 @@ namespace TorveNor.Tests
 
             Flow flow = ReadFlow("conv-main");
             Assert.Equal("Text", flow.Input.Single().Name);
+            Assert.Contains("Flow input Order of type Legacy.Order was not converted", log.ToString());
             Assert.Equal(new[] { "Step s1", "Step s2" }, flow.Steps.Select(s => s.Name));
             Assert.IsType<RegexStep>(flow.Steps[0].WrappedStep);
             Assert.Equal("Text", Assert.IsType<SelectValueInputMapping>(flow.Steps[0].InputMappings.Single()).DataPath);

@@ -66,11 +66,11 @@ namespace TorveNor.Tests
         }
 
         [Fact]
-        public void ExplicitCaptureGivesNoGroupOutputs()
+        public void ExplicitCaptureKeepsOnlyNamedGroups()
         {
             RegexStep step = Step(RegexOperation.FirstOccurrence, Pattern, "Explicit Capture");
-            Assert.Equal(new[] { "Regex Match Result" }, Declared(step));
-            Assert.Equal(new[] { "Regex Match Result" }, Run(step, "ab-1").Values.Keys);
+            Assert.Equal(new[] { "Regex Match Group: word", "Regex Match Result" }, Declared(step));
+            Assert.Equal(Declared(step), Run(step, "ab-1").Values.Keys.OrderBy(n => n));
         }
 
         [Fact]
@@ -82,12 +82,16 @@ namespace TorveNor.Tests
         }
 
         [Fact]
-        public void InvalidPatternIsAFatalIssue()
+        public void InvalidPatternIsAFatalIssueAndABlankOneStopsTheRun()
         {
             RegexStep step = Step(RegexOperation.FirstOccurrence, "(");
             ValidationIssue issue = Assert.Single(step.GetValidationIssues());
             Assert.Equal(("Pattern is invalid", BreakLevel.Fatal), (issue.Message, issue.BreakLevel));
             Assert.Empty(Declared(step));
+
+            RegexStep blank = Step(RegexOperation.IsMatch, " ");
+            Assert.Empty(blank.GetValidationIssues());
+            Assert.Throws<BusinessRuleException>(() => Run(blank, "a"));
         }
     }
 }

@@ -153,61 +153,56 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
             string input = data.Data["Input"] as string;
 
             RegexOptions options = GetRegexOptionsFromStrings(_regexOptionsStrings);
-            // GetRegex returns null for a blank or invalid pattern, and Run does not check for
-            // that.
+            // GetRegex returns null for a blank or invalid pattern, and the step cannot run
+            // without one.
             Regex r = GetRegex(_regexPattern, options);
+            if (r == null)
+            {
+                throw new BusinessRuleException("The regular expression pattern is blank or invalid.");
+            }
 
             switch (_regexOperation)
             {
                 case RegexOperation.FirstOccurrence:
                     Match match = r.Match(input);
                     result[_firstMatchResultName] = new RegexMatch(match);
-                    // Under ExplicitCapture, unnamed groups don't capture, so no group outputs are
-                    // declared and none are filled, which keeps this in line with
-                    // OutcomeScenarios.
-                    if (!options.HasFlag(RegexOptions.ExplicitCapture))
+                    // Under ExplicitCapture, unnamed groups don't capture, so GetGroupNames holds
+                    // only the named groups, in line with OutcomeScenarios.
+                    var groupNames = r.GetGroupNames();
+                    // Index 0 is the whole match, which is already reported as the match
+                    // result, so groups start at 1.
+                    for (int i = 1; i < groupNames.Length; i++)
                     {
-                        var groupNames = r.GetGroupNames();
-                        // Index 0 is the whole match, which is already reported as the match
-                        // result, so groups start at 1.
-                        for (int i = 1; i < groupNames.Length; i++)
-                        {
-                            var groupName = groupNames[i];
-                            var regexGroup = match.Groups[groupName];
-                            result[string.Format(_groupNameFormatString, groupName)] = new RegexGroup(regexGroup);
-                        }
+                        var groupName = groupNames[i];
+                        var regexGroup = match.Groups[groupName];
+                        result[string.Format(_groupNameFormatString, groupName)] = new RegexGroup(regexGroup);
                     }
                     break;
                 case RegexOperation.AllOccurrences:
                     var matchList = new List<RegexMatch>();
                     var groupDictionary = new Dictionary<string, List<RegexGroup>>();
 
-                    var captureGroups = !options.HasFlag(RegexOptions.ExplicitCapture);
                     var groups = r.GetGroupNames();
                     // Each group gets its list up front, so with no matches the group outputs are
                     // empty lists, as OutcomeScenarios declares them.
-                    for (int i = 1; captureGroups && i < groups.Length; i++)
+                    for (int i = 1; i < groups.Length; i++)
                     {
                         groupDictionary.Add(groups[i], new List<RegexGroup>());
                     }
                     foreach (Match matches in r.Matches(input))
                     {
                         matchList.Add(new RegexMatch(matches));
-                        if (captureGroups)
+                        for (int i = 1; i < groups.Length; i++)
                         {
-                            for (int i = 1; i < groups.Length; i++)
+                            var groupName = groups[i];
+                            var regexGroup = matches.Groups[groupName];
+                            List<RegexGroup> currentGroup;
+                            if (!groupDictionary.TryGetValue(groupName, out currentGroup))
                             {
-                                var groupName = groups[i];
-                                var regexGroup = matches.Groups[groupName];
-                                List<RegexGroup> currentGroup;
-                                if (!groupDictionary.TryGetValue(groupName, out currentGroup))
-                                {
-                                    currentGroup = new List<RegexGroup>();
-                                    groupDictionary.Add(groupName, currentGroup);
-                                }
-                                currentGroup.Add(new RegexGroup(regexGroup));
+                                currentGroup = new List<RegexGroup>();
+                                groupDictionary.Add(groupName, currentGroup);
                             }
-
+                            currentGroup.Add(new RegexGroup(regexGroup));
                         }
                     }
                     result[_allMatchResultName] = matchList.ToArray();
@@ -252,15 +247,12 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
                             break;
                         }
                         scenarios[0].AddOutputData(new DataDescription(typeof(RegexMatch), _firstMatchResultName) { SortIndex = 0 });
-                        if (!currentOptions.HasFlag(RegexOptions.ExplicitCapture))
+                        var groupNames = regex1.GetGroupNames();
+                        for (int i = 1; i < groupNames.Length; i++)
                         {
-                            var groupNames = regex1.GetGroupNames();
-                            for (int i = 1; i < groupNames.Length; i++)
-                            {
-                                // Output names and SortIndex must match exactly the keys Run
-                                // writes, or the mapped values will not line up.
-                                scenarios[0].AddOutputData(new DataDescription(new DecisionsNativeType(typeof(RegexGroup)), string.Format(_groupNameFormatString, groupNames[i])) { SortIndex = i });
-                            }
+                            // Output names and SortIndex must match exactly the keys Run
+                            // writes, or the mapped values will not line up.
+                            scenarios[0].AddOutputData(new DataDescription(new DecisionsNativeType(typeof(RegexGroup)), string.Format(_groupNameFormatString, groupNames[i])) { SortIndex = i });
                         }
                         break;
                     case RegexOperation.AllOccurrences:
@@ -271,13 +263,10 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
                             break;
                         }
                         scenarios[0].AddOutputData(new DataDescription(typeof(RegexMatch[]), _allMatchResultName));
-                        if (!localOptions.HasFlag(RegexOptions.ExplicitCapture))
+                        var allGroupNames = regex.GetGroupNames();
+                        for (int i = 1; i < allGroupNames.Length; i++)
                         {
-                            var groupNames = regex.GetGroupNames();
-                            for (int i = 1; i < groupNames.Length; i++)
-                            {
-                                scenarios[0].AddOutputData(new DataDescription(new DecisionsNativeType(typeof(RegexGroup)), string.Format(_multipleGroupNameFormatString, groupNames[i])) { IsList = true, SortIndex = i });
-                            }
+                            scenarios[0].AddOutputData(new DataDescription(new DecisionsNativeType(typeof(RegexGroup)), string.Format(_multipleGroupNameFormatString, allGroupNames[i])) { IsList = true, SortIndex = i });
                         }
                         break;
                     case RegexOperation.IsMatch:

@@ -17,9 +17,8 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
     {
         public string PadStringToRight(string source, string paddingCharacter, int lengthOfResultString)
         {
-            // Only strings longer than one character are rejected; an empty padding string passes
-            // this check and then fails on the index below.
-            if (paddingCharacter.Length > 1)
+            // Only a string of exactly one character pads.
+            if (paddingCharacter.Length != 1)
             {
                 throw new BusinessRuleException("You can only use a 1 character string for padding steps.");
             }
@@ -31,7 +30,7 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
 
         public string PadStringToLeft(string source, string paddingCharacter, int lengthOfResultString)
         {
-            if (paddingCharacter.Length > 1)
+            if (paddingCharacter.Length != 1)
             {
                 throw new BusinessRuleException("You can only use a 1 character string for padding steps.");
             }
