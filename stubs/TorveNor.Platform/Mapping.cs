@@ -30,7 +30,7 @@ namespace TorveNor.Design.Flow.Mapping
 
         public override Type GetNativeType()
         {
-            return _typeName == null ? null : Type.GetType(_typeName);
+            return Type.GetType(_typeName);
         }
     }
 

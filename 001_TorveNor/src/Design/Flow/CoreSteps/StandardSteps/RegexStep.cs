@@ -196,13 +196,7 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
                         {
                             var groupName = groups[i];
                             var regexGroup = matches.Groups[groupName];
-                            List<RegexGroup> currentGroup;
-                            if (!groupDictionary.TryGetValue(groupName, out currentGroup))
-                            {
-                                currentGroup = new List<RegexGroup>();
-                                groupDictionary.Add(groupName, currentGroup);
-                            }
-                            currentGroup.Add(new RegexGroup(regexGroup));
+                            groupDictionary[groupName].Add(new RegexGroup(regexGroup));
                         }
                     }
                     result[_allMatchResultName] = matchList.ToArray();
