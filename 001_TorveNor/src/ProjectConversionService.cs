@@ -44,9 +44,8 @@ namespace TorveNor
                 ConversionResult result = new ConversionResult();
                 ConversionData confData = new ConversionData();
 
-                foreach (ConvertedFlow eachFlow in project.Flows)
+                foreach (ConvertedFlow oldFlow in project.Flows)
                 {
-                    ConvertedFlow oldFlow = eachFlow;
                     Flow newFlow = new Flow(oldFlow.FlowName);
                     newFlow.Id = oldFlow.FlowId;
                     newFlow.AddStep(new FlowStep(new StartStep()));
@@ -78,19 +77,17 @@ namespace TorveNor
                     {
                         foreach (String eachTag in form.Tags)
                         {
-                            String actualTag = eachTag;
-                            if (!String.IsNullOrEmpty(actualTag))
+                            if (!String.IsNullOrEmpty(eachTag))
                             {
-                                TorveNor.ServiceLayer.Services.Tagging.TaggingService.Instance.AddTag(user, reg.ComponentRegistrationId, typeof(ElementRegistration).FullName, reg.GetEntityShortName(), actualTag);
+                                TaggingService.Instance.AddTag(user, reg.ComponentRegistrationId, typeof(ElementRegistration).FullName, reg.GetEntityShortName(), eachTag);
                             }
                         }
                     }
                     confData.OldFormIdToNewFormIdMap[form.FormId] = reg.ComponentRegistrationId;
                 }
                 // Once all the flows have been created, go through each created flow and fix the steps.
-                foreach (ConvertedFlow eachFlow in project.Flows)
+                foreach (ConvertedFlow oldFlow in project.Flows)
                 {
-                    ConvertedFlow oldFlow = eachFlow;
                     Flow newFlow = CreateDecisionsFlow(confData, oldFlow);
                     LOG.LogWarn(null, "Flow conversion done, adding to list of flows.");
                     // Remove the placeholder..
@@ -123,10 +120,9 @@ namespace TorveNor
                     {
                         foreach(string eachTag in sourceFlow.Tags)
                         {
-                            String actualTag = eachTag;
-                            if (!String.IsNullOrEmpty(actualTag))
+                            if (!String.IsNullOrEmpty(eachTag))
                             {
-                                TorveNor.ServiceLayer.Services.Tagging.TaggingService.Instance.AddTag(user, flowId, typeof(ElementRegistration).FullName, "Flow", actualTag);
+                                TaggingService.Instance.AddTag(user, flowId, typeof(ElementRegistration).FullName, "Flow", eachTag);
                             }
                         }
                     }
@@ -232,15 +228,15 @@ namespace TorveNor
                     LOG.LogWarn(null, "Placeholder Step being used because this step has no converter and is not a platform step type.");
                     // no step type was found create a place holder step.
                     var ph = new PlaceholderStep();
-                    var ouctomes = new List<PlaceholderOutcome>();
+                    var outcomes = new List<PlaceholderOutcome>();
                     if (eachOldStep.OutcomeData != null)
                     {
                         foreach (var eachOutcome in eachOldStep.OutcomeData)
                         {
-                            ouctomes.Add(new PlaceholderOutcome(eachOutcome.PathName, GetDataDescriptionsFromOutcomeData(eachOutcome.OutcomeData)));
+                            outcomes.Add(new PlaceholderOutcome(eachOutcome.PathName, GetDataDescriptionsFromOutcomeData(eachOutcome.OutcomeData)));
                         }
                     }
-                    ph.Outcomes = ouctomes.ToArray();
+                    ph.Outcomes = outcomes.ToArray();
                     retVal = new FlowStep(
                         ph);
                 }
