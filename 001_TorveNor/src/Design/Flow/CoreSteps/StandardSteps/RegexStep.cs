@@ -189,20 +189,19 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
                     {
                         groupDictionary.Add(groups[i], new List<RegexGroup>());
                     }
-                    foreach (Match matches in r.Matches(input))
+                    foreach (Match eachMatch in r.Matches(input))
                     {
-                        matchList.Add(new RegexMatch(matches));
+                        matchList.Add(new RegexMatch(eachMatch));
                         for (int i = 1; i < groups.Length; i++)
                         {
                             var groupName = groups[i];
-                            var regexGroup = matches.Groups[groupName];
+                            var regexGroup = eachMatch.Groups[groupName];
                             groupDictionary[groupName].Add(new RegexGroup(regexGroup));
                         }
                     }
                     result[_allMatchResultName] = matchList.ToArray();
-                    foreach (string key in groupDictionary.Keys)
+                    foreach (string groupName in groupDictionary.Keys)
                     {
-                        var groupName = key;
                         result[string.Format(_multipleGroupNameFormatString, groupName)] = groupDictionary[groupName].ToArray();
                     }
                     break;
@@ -233,15 +232,15 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
                 {
                     case RegexOperation.FirstOccurrence:
                         RegexOptions currentOptions = GetRegexOptionsFromStrings(_regexOptionsStrings);
-                        Regex regex1 = GetRegex(_regexPattern, currentOptions);
+                        Regex firstOccurrenceRegex = GetRegex(_regexPattern, currentOptions);
                         // If the pattern is blank or invalid, no outputs are declared, and the
                         // validation issue reports the problem instead.
-                        if (regex1 == null)
+                        if (firstOccurrenceRegex == null)
                         {
                             break;
                         }
                         scenarios[0].AddOutputData(new DataDescription(typeof(RegexMatch), _firstMatchResultName) { SortIndex = 0 });
-                        var groupNames = regex1.GetGroupNames();
+                        var groupNames = firstOccurrenceRegex.GetGroupNames();
                         for (int i = 1; i < groupNames.Length; i++)
                         {
                             // Output names and SortIndex must match exactly the keys Run
