@@ -70,8 +70,8 @@ namespace TorveNor.Design.Flow.CoreSteps.XML
                 var newType = GetDataDescriptionFromXPath(_xPath);
                 if (newType != null)
                 {
-                    var oldType = newType.Type.GetNativeType();
-                    if (oldType != typeof(object) && oldType != ReturnType.Type.GetNativeType())
+                    var newNativeType = newType.Type.GetNativeType();
+                    if (newNativeType != typeof(object) && newNativeType != ReturnType.Type.GetNativeType())
                     {
                         ReturnType = new XPathQueryRetrunType
                         {
@@ -153,7 +153,7 @@ namespace TorveNor.Design.Flow.CoreSteps.XML
             var document = data.Data["To Query"];
             var xPath = _isXPathFromInput ? data.Data["XPath"] as string : _xPath;
             XPathNavigator navigator = null;
-            var streamToNav = false;
+            var isObjectNavigator = false;
 
             ResultData resultData = new ResultData(_outcomeName);
 
@@ -175,7 +175,7 @@ namespace TorveNor.Design.Flow.CoreSteps.XML
                         DetectLoops = true
                     };
                     navigator = context.CreateNavigator(document);
-                    streamToNav = true;
+                    isObjectNavigator = true;
                 }
 
                 if (navigator != null)
@@ -217,7 +217,7 @@ namespace TorveNor.Design.Flow.CoreSteps.XML
                                 else
                                 {
                                     object value;
-                                    if (streamToNav)
+                                    if (isObjectNavigator)
                                     {
                                         var nav = nodeIterator.Current as ObjectXPathNavigator;
                                         currentType = nav.Object.GetType();
