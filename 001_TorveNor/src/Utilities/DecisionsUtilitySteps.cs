@@ -186,7 +186,6 @@ namespace TorveNor.Utilities
             newReg.EntityName = cleanName;
             // The copy gets a new id, so it never overwrites the source row.
             newReg.ComponentRegistrationId = Guid.NewGuid().ToString();
-            newReg.HasConfiguratonData = false;
 
             // Copy ExtensionData
             if (sourceReg.ExtensionData is ICloneable)
