@@ -72,7 +72,7 @@ namespace TorveNor.Design.Flow.CoreSteps.StandardSteps
                 i = positions[x];
             }
 
-            //AddIfNotEmpty the remainders
+            // Add the remainder, if any text is left after the last cut.
             if (i < source.Length)
             {
                 retVal.Add(source.Substring(i));
